@@ -117,8 +117,9 @@ namespace Telerik.DataAccess
                         cmd.ExecuteNonQuery();
                         args.QueryException = null;
                     }
-                    catch (OracleException)
+                    catch (OracleException x)
                     {
+                        args.QueryException = x;
                     }
                 }
             }
@@ -215,6 +216,7 @@ namespace Telerik.DataAccess
 
             NewStatement();
             _tempQueryData = queryData;
+            if (maxRows > 0) EmitText("SELECT * FROM (");
             EmitGCSelect(context, conditions, maxRows, groupName);
             keyCount = 1;
             bool first = true;
@@ -323,7 +325,8 @@ namespace Telerik.DataAccess
             }
             if (!String.IsNullOrEmpty(sortField)) {
                 if (!isFilterSort || keyFields <= 1) {
-                    EmitText(" AND T");
+                    EmitText(whereClause ? " AND T" : " WHERE ( (T");
+                    whereClause = true;
                     EmitText(sortIndex.ToString());
                     EmitText(".\"KEYVALUE\" = '");
                     EmitText(sortField);
@@ -332,10 +335,6 @@ namespace Telerik.DataAccess
             }
             if (whereClause) { if (lastCondOpen) EmitText(" ) ) "); else EmitText(" ) ) ) "); }
             fNames = null;
-            if (maxRows > 0) {
-                string clause = whereClause ? "AND" : "WHERE";
-                EmitText(" " + String.Format("{0} ROWNUM <= {1}", clause, maxRows.ToString()));
-            }
             if (!String.IsNullOrEmpty(sortCol)) {
                 EmitText("ORDER BY T");
                 EmitText(sortIndex.ToString());
@@ -344,6 +343,7 @@ namespace Telerik.DataAccess
                 EmitText("\" ");
                 if (!String.IsNullOrEmpty(sortDir)) EmitText(sortDir);
             }
+            if (maxRows > 0) EmitText(String.Format(") WHERE ROWNUM <= {0}", maxRows.ToString()));
             SQLCommandEventArgs ea = null;
             if (queryData != null)
                 ea = new SQLCommandEventArgs(SQLCommandTypes.Select, CurrentCommand, context.QueryInfo);
@@ -370,6 +370,7 @@ namespace Telerik.DataAccess
 
             NewStatement();
             _tempQueryData = queryData;
+            if (maxRows > 0) EmitText("SELECT * FROM (");
             EmitGCSelect(context, conditions, maxRows, groupName);
             keyCount = 1;
             bool first = true;
@@ -455,7 +456,8 @@ namespace Telerik.DataAccess
             }
             if (!String.IsNullOrEmpty(sortField)) {
                 if (!isFilterSort || keyFields <= 1) {
-                    EmitText(" AND T");
+                    EmitText(whereClause ? " AND T" : " WHERE ( (T");
+                    whereClause = true;
                     EmitText(sortIndex.ToString());
                     EmitText(".\"KEYVALUE\" = '");
                     EmitText(sortField);
@@ -464,10 +466,6 @@ namespace Telerik.DataAccess
             }
             if (whereClause) { if (lastCondOpen) EmitText(" ) ) "); else EmitText(" ) ) ) "); }
             fNames = null;
-            if (maxRows > 0) {
-                string clause = whereClause ? "AND" : "WHERE";
-                EmitText(" " + String.Format("{0} ROWNUM <= {1}", clause, maxRows.ToString()));
-            }
 
             if (!String.IsNullOrEmpty(sortCol)) {
                 EmitText("ORDER BY T");
@@ -484,6 +482,7 @@ namespace Telerik.DataAccess
                     EmitText(oby);
                 }
             }
+            if (maxRows > 0) EmitText(String.Format(") WHERE ROWNUM <= {0}", maxRows.ToString()));
 
 
             SQLCommandEventArgs ea = null;

@@ -335,19 +335,20 @@ namespace Nolics.ORMapper.DataProviders
             CurrentCommand.Parameters.Add(new OracleParameter(name, field != null ? queryData[field.EffectiveFieldName] : queryData[name]));
         }
 
-        protected bool EmitWhereLimit(int maxRows)
-        {
-            if (maxRows <= 0) return false;
-            EmitText(" WHERE ROWNUM <= " + maxRows);
-            return true;
-        }
+        // Oracle counts ROWNUM before ORDER BY sorts, so the row limit goes around the whole query, not in its WHERE clause.
+        protected bool EmitWhereLimit(int maxRows) => false;
 
-        // Oracle limits rows by ROWNUM in the WHERE clause, so nothing goes before or around the query.
         protected void EmitSelectMax(StmtContext context, int maxRows) { }
 
-        protected void EmitBeginQuery(StmtContext context, DataRow queryData, int maxRows, string groupName) { }
+        protected void EmitBeginQuery(StmtContext context, DataRow queryData, int maxRows, string groupName)
+        {
+            if (maxRows > 0) EmitText("SELECT * FROM (");
+        }
 
-        protected void EmitEndQuery(StmtContext context, DataRow queryData, int maxRows, string groupName) { }
+        protected void EmitEndQuery(StmtContext context, DataRow queryData, int maxRows, string groupName)
+        {
+            if (maxRows > 0) EmitText(") WHERE ROWNUM <= " + maxRows);
+        }
 
         // These classes have no relations, and these queries no custom WHERE text.
         protected void EmitRelatedTables(OdbClassManager.OdbQueryInfo queryInfo, OdbClassManager.OdbClassInfo classInfo, SelectTableList tableList, string group) { }

@@ -67,8 +67,8 @@ public class GCOracleProviderTests
         Assert.Equal(2, Regex.Matches(sql, "INNER JOIN \"METADATA\" T[23] ON").Count);
         Assert.Contains("WHERE ( (T1.\"KEYVALUE\" = :p1 AND T1.\"SHORTTEXT\" IN (N'Ann',N'O''Brien')  AND T2.\"KEYVALUE\" = :p3"
             + " AND T2.\"INTEGERVALUE\" > :p4 AND T3.\"KEYVALUE\" = 'Published' ) )", sql);
-        Assert.Contains("ROWNUM <= 10", sql);
-        Assert.EndsWith("ORDER BY T3.\"DATETIMEVALUE\" DESC", sql);
+        Assert.StartsWith("SELECT * FROM (SELECT ", sql);
+        Assert.EndsWith("ORDER BY T3.\"DATETIMEVALUE\" DESC) WHERE ROWNUM <= 10", sql);
         Assert.Equal(new object[] { "Author", "Rank", 3 }, command.Parameters.Cast<IDataParameter>().Select(p => p.Value));
     }
 
@@ -89,10 +89,11 @@ public class GCOracleProviderTests
     [Fact]
     public void ReversePriorityQueryOrsInsideASetAndAndsTheSets()
     {
-        IDbCommand command = Query(typeof(ByReversePriority), 0, RankAboveThreeOrBelowZero().Row());
+        IDbCommand command = Query(typeof(ByReversePriority), 5, RankAboveThreeOrBelowZero().Row("\"CONTENTID\""));
 
+        Assert.StartsWith("SELECT * FROM (SELECT ", command.CommandText);
         Assert.EndsWith("FROM \"METADATA\" WHERE ( (\"METADATA\".\"KEYVALUE\" = :p1 ) AND"
-            + " ( \"METADATA\".\"INTEGERVALUE\" > :p2 OR \"METADATA\".\"INTEGERVALUE\" < :p3 ) ) ", command.CommandText);
+            + " ( \"METADATA\".\"INTEGERVALUE\" > :p2 OR \"METADATA\".\"INTEGERVALUE\" < :p3 ) )  ORDER BY \"CONTENTID\") WHERE ROWNUM <= 5", command.CommandText);
     }
 
     [Fact]
@@ -141,6 +142,15 @@ public class GCOracleProviderTests
             .Row(orderBy)).CommandText;
 
         Assert.Equal(joins, Regex.Matches(sql, "INNER JOIN").Count);
-        Assert.Equal(tail, sql.Substring(sql.IndexOf("ROWNUM <= 10") + "ROWNUM <= 10".Length));
+        Assert.EndsWith(" ) ) " + tail + ") WHERE ROWNUM <= 10", sql);
+    }
+
+    [Theory]
+    [InlineData(typeof(ByMetaValues))]
+    [InlineData(typeof(ByParents))]
+    public void SortingWithoutConditionsOpensTheWhereClauseWithTheSortKey(Type queryClass)
+    {
+        Assert.EndsWith("FROM \"METADATA\" T1 WHERE ( (T1.\"KEYVALUE\" = 'Rank' ) ) ORDER BY T1.\"INTEGERVALUE\" DESC) WHERE ROWNUM <= 10",
+            Query(queryClass, 10, new DynamicQueryData().Row("Rank DESC")).CommandText);
     }
 }
