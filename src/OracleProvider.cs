@@ -279,7 +279,7 @@ namespace Telerik.DataAccess
                     else EmitText(" AND ");
                 }
                 string fieldName = c.Condition.ConditionField;
-                Dictionary<string, Type> fl = ((IDynamicINFields)provider).Fields;
+                Dictionary<string, Type> fl = provider.Fields;
                 if (fl != null && fl.ContainsKey(fieldName)) {
                     if (fieldName.IndexOf('.') > -1) {
                         string[] names = fieldName.Split('.');
