@@ -216,7 +216,7 @@ namespace Telerik.DataAccess
 
             NewStatement();
             _tempQueryData = queryData;
-            if (maxRows > 0) EmitText("SELECT * FROM (");
+            EmitBeginQuery(context, queryData, maxRows, groupName);
             EmitGCSelect(context, conditions, maxRows, groupName);
             keyCount = 1;
             bool first = true;
@@ -343,7 +343,7 @@ namespace Telerik.DataAccess
                 EmitText("\" ");
                 if (!String.IsNullOrEmpty(sortDir)) EmitText(sortDir);
             }
-            if (maxRows > 0) EmitText(String.Format(") WHERE ROWNUM <= {0}", maxRows.ToString()));
+            EmitEndQuery(context, queryData, maxRows, groupName);
             SQLCommandEventArgs ea = null;
             if (queryData != null)
                 ea = new SQLCommandEventArgs(SQLCommandTypes.Select, CurrentCommand, context.QueryInfo);
@@ -370,7 +370,7 @@ namespace Telerik.DataAccess
 
             NewStatement();
             _tempQueryData = queryData;
-            if (maxRows > 0) EmitText("SELECT * FROM (");
+            EmitBeginQuery(context, queryData, maxRows, groupName);
             EmitGCSelect(context, conditions, maxRows, groupName);
             keyCount = 1;
             bool first = true;
@@ -482,7 +482,7 @@ namespace Telerik.DataAccess
                     EmitText(oby);
                 }
             }
-            if (maxRows > 0) EmitText(String.Format(") WHERE ROWNUM <= {0}", maxRows.ToString()));
+            EmitEndQuery(context, queryData, maxRows, groupName);
 
 
             SQLCommandEventArgs ea = null;
